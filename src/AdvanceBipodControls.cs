@@ -158,7 +158,7 @@ public class AdvanceBipodControls : MonoBehaviour
         }
         else
         {
-            if (m_wasExpandedLastFrame != Bipod.m_isBipodExpanded)
+            if (m_deployProgress != (Bipod.m_isBipodExpanded ? 1f : 0f))
             {
                 // Snaps directly to fully open or closed when smooth deployment is off.
                 m_deployProgress = Bipod.m_isBipodExpanded ? 1f : 0f;
@@ -185,8 +185,7 @@ public class AdvanceBipodControls : MonoBehaviour
         }
 
         // Computed before line 220 refreshes the flag, so this is true for exactly one physics
-        // step after the bipod folds. The non-smooth branch in Update also depends on FixedUpdate
-        // alone updating m_wasExpandedLastFrame.
+        // step after the bipod folds.
         bool justClosed = m_wasExpandedLastFrame && !Bipod.m_isBipodExpanded;
         if (justClosed)
         {

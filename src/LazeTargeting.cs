@@ -133,7 +133,7 @@ public class LazeTargeting : FVRPhysicalObject
             }
 
             // If BY released and event hasn't fired (i.e., short press), cycle type
-            if (upUp)
+            if (upUp && isButtonHeld)
             {
                 // A release before the 0.6 s hold threshold counts as a short press and cycles the
                 // strike type; a long press already fired the menu toggle instead.

@@ -12,7 +12,7 @@ namespace UnityEngine
     public static class Engine
     {
         internal static readonly List<GameObject> s_objects = new List<GameObject>();
-        private static readonly Dictionary<(Type, string), MethodInfo> s_methods = new Dictionary<(Type, string), MethodInfo>();
+        private static readonly Dictionary<(Type, string, int), MethodInfo> s_methods = new Dictionary<(Type, string, int), MethodInfo>();
 
         /// <summary>Empties the scene and rewinds time to edit mode.</summary>
         public static void Reset()
@@ -78,14 +78,14 @@ namespace UnityEngine
 
         private static MethodInfo Find(Type type, string name, int parameterCount)
         {
-            if (s_methods.TryGetValue((type, name + parameterCount), out MethodInfo cached)) return cached;
+            if (s_methods.TryGetValue((type, name, parameterCount), out MethodInfo cached)) return cached;
             MethodInfo found = null;
             for (Type t = type; found == null && t != null && t != typeof(MonoBehaviour); t = t.BaseType)
             {
                 found = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
                     .FirstOrDefault(m => m.Name == name && m.GetParameters().Length == parameterCount);
             }
-            return s_methods[(type, name + parameterCount)] = found;
+            return s_methods[(type, name, parameterCount)] = found;
         }
     }
 

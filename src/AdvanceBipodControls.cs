@@ -51,6 +51,7 @@ public class AdvanceBipodControls : MonoBehaviour
     private bool m_isGimbalInitialized = false;
     private bool m_isPreloaded = false;
     private bool m_lastPreloadState = false;
+    private float m_preloadRestOffset = 0f;
     private bool m_hitTraverseLimitLastFrame = false;
     private bool m_isBenchrestLocked = false;
     private float m_clampedYaw = 0f;
@@ -643,6 +644,9 @@ public class AdvanceBipodControls : MonoBehaviour
                 m_isGimbalInitialized = false;
                 m_isPreloaded = false;
                 m_isBenchrestLocked = false;
+                // The hand's resting offset from the ground point along the gun's forward; preload
+                // is measured as a push forward from it.
+                m_preloadRestOffset = Vector3.Dot(m_fireArm.m_hand.Input.FilteredPos - Bipod.GetOffsetSavedWorldPoint(), m_fireArm.transform.forward);
 
                 if (EnableDebugLogging)
                 {
@@ -713,10 +717,10 @@ public class AdvanceBipodControls : MonoBehaviour
         Vector3 handPos = m_fireArm.m_hand.Input.FilteredPos;
 
         float forwardOffset = Vector3.Dot(handPos - savedPoint, m_fireArm.transform.forward);
-        // Preload engages only when the hand sits behind the saved ground point along the gun's
-        // forward axis by more than the threshold. With 0.025, a hand 0.03 behind gives -0.03 <
-        // -0.025, so it counts as preloaded. Thresholds below 0.01 are raised to 0.01.
-        m_isPreloaded = forwardOffset < -Mathf.Max(0.01f, PreloadForwardDistance);
+        // Preload engages only when the hand has pushed forward along the gun's forward axis, from
+        // where it rested when the bipod activated, by more than the threshold. With 0.025, a push
+        // of 0.03 counts as preloaded. Thresholds below 0.01 are raised to 0.01.
+        m_isPreloaded = forwardOffset - m_preloadRestOffset > Mathf.Max(0.01f, PreloadForwardDistance);
 
         // Buzzes only on entering preload, not on leaving it.
         if (m_isPreloaded != m_lastPreloadState)

@@ -4,7 +4,7 @@ using FistVR;
 using UnityEngine;
 using Xunit;
 
-/// <summary>A rifle 0.4 above a ground box, a bipod 0.5 ahead with two 0.3 legs that fold forward.</summary>
+/// <summary>A rifle 0.4 above a ground box, held at its grip, a bipod 0.5 ahead with two 0.3 legs that fold forward.</summary>
 public class BipodTests : SceneTest
 {
     private readonly FVRFireArm gun;
@@ -68,7 +68,7 @@ public class BipodTests : SceneTest
         hand.OtherHand = offHand;
         offHand.OtherHand = hand;
         offHand.Input.Pos = new Vector3(5f, 0f, 0f);
-        hand.Input.FilteredPos = new Vector3(0f, 0.4f, 1f);
+        hand.Input.FilteredPos = new Vector3(0f, 0.4f, 0f);
     }
 
     private Vector3 Foot(int i) => bipod.BipodFeet[i].position;
@@ -122,10 +122,14 @@ public class BipodTests : SceneTest
     }
 
     [Fact]
-    public void B3_HandBehindTheGroundPointDampsPitchAndBuzzesOnce()
+    public void B3_HandPushedForwardFromItsRestDampsPitchAndBuzzesOnce()
     {
         Deploy();
-        hand.Input.FilteredPos = new Vector3(0f, 0.4f, 0.52f - 0.03f);
+        gun.RecoilingPoseHolder.localEulerAngles = new Vector3(-10f, 0f, 0f);
+        Frames(1);
+        Near(-10f, Signed(gun.RecoilingPoseHolder.localEulerAngles.x));
+
+        hand.Input.FilteredPos = new Vector3(0f, 0.4f, 0.03f);
         for (int i = 0; i < 3; i++)
         {
             gun.RecoilingPoseHolder.localEulerAngles = new Vector3(-10f, 0f, 0f);
@@ -161,7 +165,7 @@ public class BipodTests : SceneTest
         controls.EnableRearMonopod = true;
         bipod.LM_BipodTouch = 1;
         Deploy();
-        hand.Input.FilteredPos = new Vector3(0f, 0.4f, 0.4f);
+        hand.Input.FilteredPos = new Vector3(0f, 0.4f, 0.1f);
         gun.RecoilingPoseHolder.localEulerAngles = new Vector3(-10f, -10f, 0f);
         Frames(1);
         Near(-1.25f, Signed(gun.RecoilingPoseHolder.localEulerAngles.x));
@@ -354,9 +358,9 @@ public class BipodTests : SceneTest
     public void PreloadNeedsMoreThanTheThresholdAndBuzzesOnEachEntry()
     {
         Deploy();
-        void HandAt(float behind, float expectedPitch)
+        void HandAt(float pushed, float expectedPitch)
         {
-            hand.Input.FilteredPos = new Vector3(0f, 0.4f, 0.52f - behind);
+            hand.Input.FilteredPos = new Vector3(0f, 0.4f, pushed);
             gun.RecoilingPoseHolder.localEulerAngles = new Vector3(-10f, 0f, 0f);
             Frames(1);
             Near(expectedPitch, Signed(gun.RecoilingPoseHolder.localEulerAngles.x));

@@ -195,6 +195,11 @@ public class ClosedBoltQBFixed : MonoBehaviour
                 // Starts the post-close stabilization window that LateUpdate uses.
                 _cooldownTimer = PostQuickboltStabilizeTime;
             }
+            else if (!_hasBoltBeenOpened && boltHand == null)
+            {
+                // The bolt was let go before it was pulled, so there is no cycle to wait for.
+                _isQuickboltingActive = false;
+            }
         }
     }
 

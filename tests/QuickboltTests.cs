@@ -59,6 +59,13 @@ public class QuickboltTests : SceneTest
         CycleBolt();
         Assert.True(OnGun);
         Assert.True(gun.m_hasTriggeredUpSinceBegin);
+
+        StreamlinedGripPress();
+        gun.Bolt.EndInteraction(gunHand);
+        gun.BeginInteraction(gunHand);
+        gun.transform.position = new Vector3(5f, 5f, 5f);
+        Frames(1);
+        Near(new Vector3(5f, 5f, 5f), gun.transform.position);
     }
 
     [Fact]

@@ -185,8 +185,8 @@ public class AdvanceBipodControls : MonoBehaviour
             if (Bipod == null || m_fireArm == null) return;
         }
 
-        // Computed before line 220 refreshes the flag, so this is true for exactly one physics
-        // step after the bipod folds.
+        // Computed before the end of this method refreshes the flag, so this is true for exactly
+        // one physics step after the bipod folds.
         bool justClosed = m_wasExpandedLastFrame && !Bipod.m_isBipodExpanded;
         if (justClosed)
         {
@@ -850,7 +850,7 @@ public class AdvanceBipodControls : MonoBehaviour
     {
         if (Bipod.BaseClip == null) return;
 
-        Vector3 currRight = Bipod.BaseClip.transform.right;
+        Vector3 currRight = Bipod.BaseClip.right;
         Vector3 projFwd = Vector3.ProjectOnPlane(-Vector3.up, currRight);
         
         // Aligns only when world down, flattened across the clip's right axis, still points along

@@ -212,15 +212,15 @@ public class ClosedBoltQBFixed : MonoBehaviour
 
         if (!_isQuickboltingActive && _cooldownTimer <= 0f) return;
 
-        bool isAnyAltHand = ClosedBoltWeapon.AltGrip != null && 
-                            ClosedBoltWeapon.AltGrip.IsHeld && 
-                            ClosedBoltWeapon.AltGrip.m_hand != null;
+        bool isAltHeldByHand = ClosedBoltWeapon.AltGrip != null && 
+                              ClosedBoltWeapon.AltGrip.IsHeld && 
+                              ClosedBoltWeapon.AltGrip.m_hand != null;
 
         Quaternion finalTargetRotation;
 
         // Without a held alt grip the gun freezes at the last stable rotation instead of following
         // a hand.
-        if (_hasAltGripReference && isAnyAltHand)
+        if (_hasAltGripReference && isAltHeldByHand)
         {
             finalTargetRotation = ClosedBoltWeapon.AltGrip.m_hand.transform.rotation * _altGripToGunRotation;
         }
@@ -231,7 +231,7 @@ public class ClosedBoltQBFixed : MonoBehaviour
 
         if (_isQuickboltingActive)
         {
-            if (_hasAltGripReference && isAnyAltHand)
+            if (_hasAltGripReference && isAltHeldByHand)
             {
                 ClosedBoltWeapon.transform.position = ClosedBoltWeapon.AltGrip.m_hand.transform.TransformPoint(_altGripToGunLocalPos);
             }

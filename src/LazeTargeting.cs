@@ -116,7 +116,7 @@ public class LazeTargeting : FVRPhysicalObject
             bool upUp = (hand.IsInStreamlinedMode ? hand.Input.BYButtonUp :
                 hand.Input.TouchpadUp);
             bool leftDown = (hand.IsInStreamlinedMode ? hand.Input.AXButtonDown :
-                (hand.Input.TouchpadDown && Vector2.Angle(hand.Input.TouchpadAxes, Vector2.left) < 45f));
+                (hand.Input.TouchpadDown && Vector2.Angle(touchpad, Vector2.left) < 45f));
 
             // Laser toggle (left swipe/button)
             if (leftDown)

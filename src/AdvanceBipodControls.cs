@@ -646,7 +646,7 @@ public class AdvanceBipodControls : MonoBehaviour
                 m_isBenchrestLocked = false;
                 // The hand's resting offset from the ground point along the gun's forward; preload
                 // is measured as a push forward from it.
-                m_preloadRestOffset = Vector3.Dot(m_fireArm.m_hand.Input.FilteredPos - Bipod.GetOffsetSavedWorldPoint(), m_fireArm.transform.forward);
+                m_preloadRestOffset = GetHandForwardOffset();
 
                 if (EnableDebugLogging)
                 {
@@ -712,11 +712,7 @@ public class AdvanceBipodControls : MonoBehaviour
     {
         if (m_fireArm == null || m_fireArm.m_hand == null) return;
 
-        // Measured against the bipod's saved ground point, using the filtered hand position.
-        Vector3 savedPoint = Bipod.GetOffsetSavedWorldPoint();
-        Vector3 handPos = m_fireArm.m_hand.Input.FilteredPos;
-
-        float forwardOffset = Vector3.Dot(handPos - savedPoint, m_fireArm.transform.forward);
+        float forwardOffset = GetHandForwardOffset();
         // Preload engages only when the hand has pushed forward along the gun's forward axis, from
         // where it rested when the bipod activated, by more than the threshold. With 0.025, a push
         // of 0.03 counts as preloaded. Thresholds below 0.01 are raised to 0.01.
@@ -731,6 +727,17 @@ public class AdvanceBipodControls : MonoBehaviour
                 m_fireArm.m_hand.Buzz(m_fireArm.m_hand.Buzzer.Buzz_OnHoverInteractive);
             }
         }
+    }
+
+    /// <summary>
+    /// The filtered hand position's offset from the bipod's saved ground point, along the gun's
+    /// forward.
+    /// </summary>
+    private float GetHandForwardOffset()
+    {
+        Vector3 savedPoint = Bipod.GetOffsetSavedWorldPoint();
+        Vector3 handPos = m_fireArm.m_hand.Input.FilteredPos;
+        return Vector3.Dot(handPos - savedPoint, m_fireArm.transform.forward);
     }
 
     /// <summary>
